@@ -26,8 +26,8 @@ public class DbConnectTests
     [Fact]
     public async Task DataSetHoldsOneTablePerSelect()
     {
-        foreach (var ds in new[] { db.ExecuteDataset(Conn, CommandType.Text, "SELECT 1 AS a; SELECT 'x' AS b UNION SELECT 'y'"),
-            await db.ExecuteDatasetAsync(Conn, CommandType.Text, "SELECT 1 AS a; SELECT 'x' AS b UNION SELECT 'y'") })
+        const string sql = "SELECT 1 AS a; SELECT 'x' AS b UNION SELECT 'y'";
+        foreach (var ds in new[] { db.ExecuteDataset(Conn, CommandType.Text, sql), await db.ExecuteDatasetAsync(Conn, CommandType.Text, sql) })
         {
             Assert.Equal(2, ds.Tables.Count);
             Assert.Equal(1L, ds.Tables[0].Rows[0]["a"]);
@@ -43,8 +43,9 @@ public class DbConnectTests
             await db.ExecuteReaderAsync(Conn, CommandType.Text, "SELECT s FROM rd ORDER BY s") })
             using (reader)
             {
-                Assert.True(reader.Read() && reader.GetString(0) == "p" && reader.Read() && reader.GetString(0) == "q");
-                Assert.False(reader.Read());
+                var rows = new List<string>();
+                while (reader.Read()) rows.Add(reader.GetString(0));
+                Assert.Equal(["p", "q"], rows);
             }
     }
 
