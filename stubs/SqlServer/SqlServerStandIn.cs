@@ -51,6 +51,7 @@ public static class SqlServerStandIn
                 var (type, message) = Receive(stream);
                 var answer = type switch
                 {
+                    // PRELOGIN: VERSION 16.0.0.0 and ENCRYPTION 2, not supported
                     0x12 => [0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2],
                     0x10 => Login(),
                     0x01 => Run(message, false),
