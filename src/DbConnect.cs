@@ -13,6 +13,7 @@ using System.Collections.Immutable;
 using Microsoft.Data.SqlClient.Server;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 
 namespace Mirinex
 {
@@ -232,10 +233,10 @@ namespace Mirinex
                 // first, the date checks below then see DBNull and skip it.
                 if (p.Value == null) p.Value = DBNull.Value;
                 // DateOnly values are sent as ISO-style date strings rather than typed dates.
-                if (p.Value is DateOnly d) p.Value = d.ToString("yyyy-MM-dd");
+                if (p.Value is DateOnly d) p.Value = d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 // DateTime is cut to milliseconds by the fff pattern, so any finer ticks are
                 // dropped before the server converts the string.
-                if (p.Value is DateTime time) p.Value = time.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                if (p.Value is DateTime time) p.Value = time.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 comm.Parameters.Add(p);
             }
         }

@@ -52,6 +52,7 @@ public class DbConnectTests
     [Fact]
     public async Task ParametersAreNormalizedInPlace()
     {
+        System.Globalization.CultureInfo.CurrentCulture = new("th-TH"); // Buddhist calendar
         const string sql = "SELECT @none IS NULL, @day, @time";
         SqlParameter[] Pars() => [new("@none", null), new("@day", new DateOnly(2026, 3, 4)),
             new("@time", new DateTime(2026, 3, 4, 5, 6, 7).AddTicks(1234567))];
