@@ -86,7 +86,6 @@ namespace Mirinex
             {
                 conn.Open();
                 comm.ExecuteNonQuery();
-                return;
             }
             catch (Exception exc)
             {
@@ -103,7 +102,6 @@ namespace Mirinex
             {
                 await conn.OpenAsync();
                 await comm.ExecuteNonQueryAsync();
-                return;
             }
             catch (Exception exc)
             {
